@@ -94,6 +94,7 @@ namespace ValidaXSD {
                     settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ProcessInlineSchema;
                     settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ReportValidationWarnings;
                     settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ProcessSchemaLocation;
+                    settings.XmlResolver = new XmlUrlResolver();
                 }
                 settings.ValidationEventHandler += new System.Xml.Schema.ValidationEventHandler(ValidationCallBack);
 
