@@ -22,7 +22,7 @@ namespace ValidaXSD.Tests {
             l.Start();
             int puerto = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            proceso = Process.Start("python3", $"{Path.Combine(Raiz, "stubs", "sitio_sat.py")} {puerto}");
+            proceso = Process.Start("python3", [Path.Combine(Raiz, "stubs", "sitio_sat.py"), puerto.ToString()]);
             Proxy = "http://127.0.0.1:" + puerto;
             for (int i = 0; i < 100; i++) {
                 try { new TcpClient("127.0.0.1", puerto).Dispose(); return; } catch (SocketException) { Thread.Sleep(100); }
@@ -41,9 +41,8 @@ namespace ValidaXSD.Tests {
 
         // Ejecuta el programa como sus usuarios: un proceso propio en un directorio de trabajo nuevo.
         string Ejecuta(params string[] args) {
-            var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ValidaXSD.dll"));
-            foreach (var a in args) psi.ArgumentList.Add(a);
+            var psi = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "ValidaXSD.dll"), .. args]) {
+                WorkingDirectory = dir, RedirectStandardOutput = true };
             psi.Environment["http_proxy"] = sitio.Proxy;
             using var p = Process.Start(psi);
             string salida = p.StandardOutput.ReadToEnd();
