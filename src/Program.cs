@@ -28,11 +28,11 @@ namespace ValidaXSD {
             
             for (int i = 0; i < args.Length; i++) {
                 switch (args[i]) {
-                    case "-xml":
+                    case "-xml" when i + 1 < args.Length:
                         xml = args[++i];
                         break;
 
-                    case "-result":
+                    case "-result" when i + 1 < args.Length:
                         result = args[++i];
                         break;
                    
@@ -98,8 +98,14 @@ namespace ValidaXSD {
                 }
                 settings.ValidationEventHandler += new System.Xml.Schema.ValidationEventHandler(ValidationCallBack);
 
-                XmlReader xmlr = XmlReader.Create(xml, settings);
-                while (xmlr.Read()) {                    
+                try {
+                    using (XmlReader xmlr = XmlReader.Create(xml, settings)) {
+                        while (xmlr.Read()) {
+                        }
+                    }
+                } catch (Exception ex) when (ex is XmlException || ex is IOException) {
+                    isValid = false;
+                    sErrores += "Error  : " + ex.Message + "\n";
                 }
 
                 if (isValid) {
@@ -148,7 +154,7 @@ namespace ValidaXSD {
                 using (StreamWriter w = new StreamWriter(tcArchivo)) {
                     w.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
                     w.WriteLine("<ValidaXSD status=\"{0}\">", tcStatus);
-                    w.WriteLine("   <Mensaje>{0}</Mensaje> ", tcMensaje.Trim());
+                    w.WriteLine("   <Mensaje>{0}</Mensaje> ", System.Security.SecurityElement.Escape(tcMensaje.Trim()));
                     w.WriteLine("</ValidaXSD>", tcStatus, tcMensaje);
                     w.Flush();
                 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 namespace ValidaXSD.Tests {
@@ -77,11 +78,21 @@ namespace ValidaXSD.Tests {
 
         [Fact]
         public void SchemaLocationInvalido() {
-            string salida = Valida(cfdi.Replace("total=\"1160.00\"", "total=\"mil\""));
+            string salida = Valida(cfdi.Replace("total=\"1160.00\"", "total=\"mil&amp;uno\""));
             Assert.Contains("es INVÁLIDO", salida);
             Assert.Contains("Error  : The 'total' attribute is invalid", salida);
             Assert.Contains("Error  : The 'total' attribute is invalid", Lee("ValidaXSD.log"));
+            var res = XDocument.Load(Path.Combine(dir, "res.xml")).Root;
+            Assert.Equal("-1", res.Attribute("status").Value);
+            Assert.Contains("'mil&uno'", res.Element("Mensaje").Value);
+        }
+
+        [Fact]
+        public void DocumentoMalformadoOInexistenteEsInvalido() {
+            Assert.Contains("Error  : Unexpected end of file", Valida("<cfdi:Comprobante"));
             Assert.Contains("status=\"-1\"", Lee("res.xml"));
+            Assert.Contains("Error  : Could not find file", Ejecuta("-xml", "noexiste.xml"));
+            Assert.Contains("noexiste.xml es INVÁLIDO", Lee("ValidaXSD.log"));
         }
 
         [Fact]
