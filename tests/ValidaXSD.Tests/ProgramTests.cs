@@ -82,7 +82,7 @@ namespace ValidaXSD.Tests {
             Assert.Contains("es INVÁLIDO", salida);
             Assert.Contains("Error  : The 'total' attribute is invalid", salida);
             Assert.Contains("Error  : The 'total' attribute is invalid", Lee("ValidaXSD.log"));
-            var res = XDocument.Load(Path.Combine(dir, "res.xml")).Root;
+            var res = XDocument.Parse(Lee("res.xml")).Root;
             Assert.Equal("-1", res.Attribute("status").Value);
             Assert.Contains("'mil&uno'", res.Element("Mensaje").Value);
         }
