@@ -155,7 +155,7 @@ namespace ValidaXSD {
                     w.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
                     w.WriteLine("<ValidaXSD status=\"{0}\">", tcStatus);
                     w.WriteLine("   <Mensaje>{0}</Mensaje> ", System.Security.SecurityElement.Escape(tcMensaje.Trim()));
-                    w.WriteLine("</ValidaXSD>", tcStatus, tcMensaje);
+                    w.WriteLine("</ValidaXSD>");
                     w.Flush();
                 }
             }
